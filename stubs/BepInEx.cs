@@ -35,7 +35,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
+            Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
         }
 
         public ConfigFile Config { get; } = new ConfigFile();

@@ -187,7 +187,7 @@ namespace RoR2
 
         public void SubmitChoice(int choiceIndex)
         {
-            if (choiceIndex < 0 || choiceIndex >= options.Length || !options[choiceIndex].available)
+            if (!options[choiceIndex].available)
             {
                 return;
             }
