@@ -135,7 +135,7 @@ namespace TempPickupBalance
 
             // Save the outer inventory and restore it in finally, so an exception thrown by orig
             // cannot leave the prefix swapping items for this body later.
-            Inventory parent = activeInventory;
+            Inventory outerInventory = activeInventory;
             activeInventory = body.inventory;
             handlingPickup = true;
             try
@@ -144,7 +144,7 @@ namespace TempPickupBalance
             }
             finally
             {
-                activeInventory = parent;
+                activeInventory = outerInventory;
                 handlingPickup = false;
             }
         }
@@ -407,7 +407,7 @@ namespace TempPickupBalance
                     // Recorded before the submit, so a picker whose submit throws is not retried
                     // on every tick.
                     pickerAttempts.Add(pickerId);
-                    Inventory parent = activeInventory;
+                    Inventory outerInventory = activeInventory;
                     activeInventory = body.inventory;
                     // Scope the prefix to this player's inventory for the duration of
                     // SubmitChoice.
@@ -425,7 +425,7 @@ namespace TempPickupBalance
                     }
                     finally
                     {
-                        activeInventory = parent;
+                        activeInventory = outerInventory;
                         handlingPickup = false;
                     }
                 }
