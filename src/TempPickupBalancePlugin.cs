@@ -209,12 +209,12 @@ namespace TempPickupBalance
                 // Ties on count go to a damage-tagged item, then to the lower item index. Example
                 // in Balanceada: stacks of 2 and 2, and only one is tagged Damage; that one wins.
                 // If both are tagged, the lower index wins, so the result is deterministic.
-                bool isSameCountButBetterTag = effectiveCount == bestCount && (
+                bool isSameCountButWinsTie = effectiveCount == bestCount && (
                     (candidateHasDamageTag && !bestHasDamageTag) ||
                     (candidateHasDamageTag == bestHasDamageTag && (bestIndex == ItemIndex.None || candidate.itemIndex < bestIndex))
                 );
 
-                if (bestIndex == ItemIndex.None || isBetter || isSameCountButBetterTag)
+                if (bestIndex == ItemIndex.None || isBetter || isSameCountButWinsTie)
                 {
                     bestIndex = candidate.itemIndex;
                     bestCount = effectiveCount;
