@@ -199,7 +199,7 @@ namespace TempPickupBalance
                 // A candidate must already be owned. By default it needs a permanent copy. With
                 // the option on, a stack held only temporarily also qualifies through its
                 // effective count.
-                if ((allowTemporaryOnlyCandidates.Value ? effectiveCount <= 0 : permanentCount <= 0))
+                if (allowTemporaryOnlyCandidates.Value ? effectiveCount <= 0 : permanentCount <= 0)
                 {
                     continue;
                 }
